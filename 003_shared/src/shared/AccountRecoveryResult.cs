@@ -1,0 +1,6 @@
+namespace TimeControl.Shared;
+
+public sealed record AccountRecoveryResult(
+    IReadOnlyList<string> Recovered,
+    IReadOnlyList<string> SkippedProtected,
+    IReadOnlyList<string> Failed);
