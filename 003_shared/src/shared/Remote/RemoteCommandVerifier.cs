@@ -85,7 +85,7 @@ public static class RemoteCommandVerifier
         return s.Clone();
     }
 
-    private static bool TryVerify(string envelope, string keyBase64Url, out JsonElement payload)
+    internal static bool TryVerify(string envelope, string keyBase64Url, out JsonElement payload)
     {
         payload = default;
         var parts = envelope.Split('.');

@@ -1,0 +1,8 @@
+namespace TimeControl.Shared;
+
+public enum AppRuleMode
+{
+    AlwaysBlocked,
+    BlockedDuringWindows,
+    AllowedOnlyDuringWindows,
+}

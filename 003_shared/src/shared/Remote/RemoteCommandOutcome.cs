@@ -1,0 +1,9 @@
+namespace TimeControl.Shared.Remote;
+
+public enum RemoteCommandOutcome
+{
+    Apply,
+    Reject,
+    Replay,
+    BadSignature,
+}
