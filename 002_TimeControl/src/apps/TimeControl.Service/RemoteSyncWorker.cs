@@ -102,7 +102,7 @@ internal sealed class RemoteSyncWorker : BackgroundService
 
         var commandVerifyKey = !string.IsNullOrWhiteSpace(state.CommandVerifyPublicKey)
             ? state.CommandVerifyPublicKey!
-            : RemoteCommandVerifier.EmbeddedPublicKeySpkiBase64;
+            : RemoteCommandVerifier.ProductionCommandPublicKey;
 
         var localUsers = LocalUserDirectory.ListInteractiveUsers(includeDisabled: true);
         var reportedUsers = localUsers
@@ -180,11 +180,11 @@ internal sealed class RemoteSyncWorker : BackgroundService
             {
                 switch (verify.Outcome)
                 {
-                    case RemoteCommandOutcome.Rejected:
+                    case RemoteCommandOutcome.Reject:
                         _logger.LogWarning("Ignored remote command {Id}: {Reason}",
                             cmd.CommandId, verify.Reason);
                         continue;
-                    case RemoteCommandOutcome.Applied:
+                    case RemoteCommandOutcome.Apply:
                         ApplyCommand(cmd);
                         if (verify.Seq > state.LastCommandSeq)
                         {
@@ -344,7 +344,7 @@ internal sealed class RemoteSyncWorker : BackgroundService
                     var o = RemoteOverrideStore.GetOrAdd(overrides, userName);
                     o.LockUntilUtc = FormatUtc(until);
                     o.UnlockUntilUtc = null;
-                    LocalAccountGate.TrySetLogonAllowed(userName, allowLogon: false, out _);
+                    LocalAccountGate.TrySetLogonAllowed(userName, allowed: false, out _);
                     foreach (var session in SessionEnumerator.GetInteractiveSessions()
                                  .Where(s => string.Equals(s.UserName, userName, StringComparison.OrdinalIgnoreCase)))
                     {
@@ -359,7 +359,7 @@ internal sealed class RemoteSyncWorker : BackgroundService
                         var o = RemoteOverrideStore.GetOrAdd(overrides, user.UserName);
                         o.LockUntilUtc = FormatUtc(until);
                         o.UnlockUntilUtc = null;
-                        LocalAccountGate.TrySetLogonAllowed(user.UserName, allowLogon: false, out _);
+                        LocalAccountGate.TrySetLogonAllowed(user.UserName, allowed: false, out _);
                         foreach (var session in SessionEnumerator.GetInteractiveSessions()
                                      .Where(s => string.Equals(s.UserName, user.UserName, StringComparison.OrdinalIgnoreCase)))
                         {
@@ -381,7 +381,7 @@ internal sealed class RemoteSyncWorker : BackgroundService
                     var o = RemoteOverrideStore.GetOrAdd(overrides, userName);
                     o.UnlockUntilUtc = FormatUtc(until);
                     o.LockUntilUtc = null;
-                    LocalAccountGate.TrySetLogonAllowed(userName, allowLogon: true, out _);
+                    LocalAccountGate.TrySetLogonAllowed(userName, allowed: true, out _);
                 }
                 else
                 {
@@ -391,7 +391,7 @@ internal sealed class RemoteSyncWorker : BackgroundService
                         var o = RemoteOverrideStore.GetOrAdd(overrides, user.UserName);
                         o.UnlockUntilUtc = FormatUtc(until);
                         o.LockUntilUtc = null;
-                        LocalAccountGate.TrySetLogonAllowed(user.UserName, allowLogon: true, out _);
+                        LocalAccountGate.TrySetLogonAllowed(user.UserName, allowed: true, out _);
                     }
                 }
 
