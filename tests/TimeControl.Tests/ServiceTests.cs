@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging.Abstractions;
 using TimeControl.Service;
 using TimeControl.Shared;
@@ -7,24 +6,10 @@ using TimeControl.Shared.Licensing;
 
 namespace TimeControl.Tests;
 
-/// <summary>The service's parts through the sessions stand-in (TC_SESSIONS_FILE, read by native code).</summary>
+/// <summary>The service's parts through the sessions stand-in.</summary>
 public sealed class ServiceTests : TestData
 {
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetNativeEnv(string name, string value, int overwrite);
-
-    private readonly string _sessions;
     private readonly List<Process> _started = new();
-
-    public ServiceTests()
-    {
-        _sessions = Path.Combine(Root, "sessions.txt");
-        SetNativeEnv("TC_SESSIONS_FILE", _sessions, 1);
-        File.WriteAllText(StoragePaths.ActivationConfigFile, "{\"BaseUrl\":\"http://127.0.0.1:9\"}");
-        File.WriteAllText(Path.Combine(StoragePaths.RootDirectory, "ui.json"), "{\"Culture\":\"en\"}");
-    }
-
-    private void Sessions(params string[] lines) => File.WriteAllLines(_sessions, lines);
 
     [Fact]
     public async Task Enforcement_pauses_behind_the_licence_check_and_reports_sessions()
@@ -46,7 +31,7 @@ public sealed class ServiceTests : TestData
         Assert.Contains("Enforcement paused", status!.Message);
         Assert.Equal(new[] { "alice:Active", "bob:Disconnected" }, status.Sessions.Select(s => $"{s.UserName}:{s.State}"));
         Assert.Equal("alice enabled\nbob enabled\n", ReadUsers());
-        Assert.Equal("2 alice Active\n3 bob Disconnected\n", File.ReadAllText(_sessions));
+        Assert.Equal("2 alice Active\n3 bob Disconnected\n", File.ReadAllText(SessionsFile));
     }
 
     [Fact]
@@ -79,9 +64,9 @@ public sealed class ServiceTests : TestData
         Assert.True(SessionControl.LockSession(2));
         Assert.True(SessionControl.LogoffSession(3));
         Assert.False(SessionControl.LockSession(9));
-        Assert.Equal("0 services Active\n2 alice Disconnected\n4 carol Disconnected\n", File.ReadAllText(_sessions));
+        Assert.Equal("0 services Active\n2 alice Disconnected\n4 carol Disconnected\n", File.ReadAllText(SessionsFile));
 
-        File.Delete(_sessions);
+        File.Delete(SessionsFile);
         Assert.Empty(SessionEnumerator.GetInteractiveSessions());
     }
 
