@@ -22,6 +22,10 @@ namespace TimeControl.Notify
             FlowDirection = UiLocale.IsArabic ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight;
             _remainingSeconds = Math.Max(0, remainingSeconds);
             _appBlockedMode = !string.IsNullOrWhiteSpace(appBlockedLabel);
+            Title = UiText.Get("NotifyTitle");
+            HeadingText.Text = UiText.Get("NotifyHeading");
+            BodyText.Text = UiText.Get("NotifyBody");
+            DismissButton.Content = UiText.Get("NotifyDismiss");
             if (_appBlockedMode)
             {
                 HeadingText.Text = UiText.Get("NotifyAppBlockedHeading");

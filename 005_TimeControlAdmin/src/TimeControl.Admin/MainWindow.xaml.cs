@@ -542,7 +542,7 @@ public partial class MainWindow : Window
             {
                 ExecutableName = app.ExecutableName,
                 DisplayName = app.DisplayName,
-                Mode = AppRuleMode.Track
+                Mode = AppRuleMode.AlwaysBlocked
             });
         }
     }
