@@ -74,7 +74,6 @@ public sealed class ServiceTests : TestData
     {
         var path = Path.Combine(Root, name);
         File.Copy("/bin/sleep", path);
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         return path;
     }
 
