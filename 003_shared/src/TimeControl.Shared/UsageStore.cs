@@ -29,21 +29,18 @@ public sealed class UsageStore
 
     public void Save(UsageState state) => JsonFileStore.Write(StoragePaths.UsageFile, state);
 
-    public void AddMinutes(UsageState state, string userName, double minutes)
-    {
-        var entry = Find(state, userName);
-        if (entry is null)
-        {
-            entry = new UserUsageEntry { UserName = userName };
-            state.Users.Add(entry);
-        }
-
-        entry.MinutesUsed += Math.Max(0, minutes);
-    }
+    public void AddMinutes(UsageState state, string userName, double minutes) =>
+        GetOrAdd(state, userName).MinutesUsed += Math.Max(0, minutes);
 
     public double GetMinutesUsed(UsageState state, string userName) => Find(state, userName)?.MinutesUsed ?? 0;
 
-    public void SetMinutesUsed(UsageState state, string userName, double minutes)
+    public void SetMinutesUsed(UsageState state, string userName, double minutes) =>
+        GetOrAdd(state, userName).MinutesUsed = Math.Max(0, minutes);
+
+    private static UserUsageEntry? Find(UsageState state, string userName) =>
+        state.Users.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
+
+    private static UserUsageEntry GetOrAdd(UsageState state, string userName)
     {
         var entry = Find(state, userName);
         if (entry is null)
@@ -52,9 +49,6 @@ public sealed class UsageStore
             state.Users.Add(entry);
         }
 
-        entry.MinutesUsed = Math.Max(0, minutes);
+        return entry;
     }
-
-    private static UserUsageEntry? Find(UsageState state, string userName) =>
-        state.Users.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
 }
