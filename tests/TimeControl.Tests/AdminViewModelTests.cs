@@ -16,6 +16,8 @@ public class AdminViewModelTests
     private static int[] Week(WeekdayMinuteLimits l) =>
         new[] { l.Sunday, l.Monday, l.Tuesday, l.Wednesday, l.Thursday, l.Friday, l.Saturday };
 
+    private static (int, int, int, int) Times(TimeWindow w) => (w.StartHour, w.StartMinute, w.EndHour, w.EndMinute);
+
     [Fact]
     public void Fills_set_all_week_sun_to_thu_and_fri_sat()
     {
@@ -57,7 +59,7 @@ public class AdminViewModelTests
         card.ApplyAppRules(rules);
 
         Assert.Equal(Week(limits), Week(card.ToWeekdayLimits()));
-        Assert.Equal(new TimeOnly(22, 15), card.AllowedWindows[1].Start);
+        Assert.Equal("22:15", card.AllowedWindows[1].Start);
 
         var back = card.ToAllowedHours();
         Assert.True(back.Enabled);
@@ -74,23 +76,29 @@ public class AdminViewModelTests
         var card = Card(120);
         card.ApplyAllowedHours(new AllowedHoursSettings());
         card.AllowedHoursEnabled = true;
-        card.AllowedWindows[0].End = new TimeOnly(20, 30);
+        card.AllowedWindows[0].End = "20:30";
+        card.AllowedWindows.Add(new TimeWindowViewModel { Start = "7:5x", End = "21:00" });
 
-        var rule = new AppRuleViewModel { ExecutableName = " game.exe ", Mode = AppRuleMode.BlockedDuringWindows };
-        rule.EnsureDefaultWindow();
+        // Added from the picker as Always blocked, then switched: the rule gets a window to type into.
+        var rule = new AppRuleViewModel { ExecutableName = " game.exe ", Mode = AppRuleMode.AlwaysBlocked };
         card.AppRules.Add(rule);
+        rule.Mode = AppRuleMode.BlockedDuringWindows;
+        rule.Windows[0].Start = "17:30";
+        rule.Windows[0].End = "19:00";
         var always = new AppRuleViewModel { ExecutableName = "tiktok.exe", Mode = AppRuleMode.AlwaysBlocked };
         always.EnsureDefaultWindow();
         card.AppRules.Add(always);
 
         var hours = card.ToAllowedHours();
         Assert.True(hours.Enabled);
-        Assert.Equal((8, 0, 20, 30), (hours.Windows[0].StartHour, hours.Windows[0].StartMinute, hours.Windows[0].EndHour, hours.Windows[0].EndMinute));
+        Assert.Equal((8, 0, 20, 30), Times(hours.Windows[0]));
+        Assert.Equal((8, 0, 21, 0), Times(hours.Windows[1]));
 
         var rules = card.ToAppRules();
         Assert.Equal("game.exe", rules[0].ExecutableName);
         Assert.Null(rules[0].DisplayName);
-        Assert.Single(rules[0].Windows);
+        Assert.Equal(AppRuleMode.BlockedDuringWindows, rules[0].Mode);
+        Assert.Equal((17, 30, 19, 0), Times(Assert.Single(rules[0].Windows)));
         Assert.Empty(rules[1].Windows);
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using TimeControl.Shared;
+using UiText = TimeControl.Shared.Localization.UiText;
 
 namespace TimeControl.Admin;
 
@@ -8,6 +9,17 @@ public sealed class AppRuleViewModel : ViewModelBase
 {
     private string _executableName = string.Empty;
     private string _displayName = string.Empty;
+    private AppRuleMode _mode;
+
+    /// <summary>The rule's "When to block" choice: each mode with its label.</summary>
+    public static string ModeLabel => UiText.Get("AppMode");
+
+    public static IReadOnlyList<KeyValuePair<AppRuleMode, string>> ModeChoices => new KeyValuePair<AppRuleMode, string>[]
+    {
+        new(AppRuleMode.AlwaysBlocked, UiText.Get("AppModeAlways")),
+        new(AppRuleMode.BlockedDuringWindows, UiText.Get("AppModeDuring")),
+        new(AppRuleMode.AllowedOnlyDuringWindows, UiText.Get("AppModeAllowedOnly"))
+    };
 
     public string ExecutableName
     {
@@ -21,7 +33,17 @@ public sealed class AppRuleViewModel : ViewModelBase
         set => Set(ref _displayName, value);
     }
 
-    public AppRuleMode Mode { get; set; }
+    public AppRuleMode Mode
+    {
+        get => _mode;
+        set
+        {
+            if (Set(ref _mode, value))
+            {
+                EnsureDefaultWindow();
+            }
+        }
+    }
 
     public ObservableCollection<TimeWindowViewModel> Windows { get; } = new();
 

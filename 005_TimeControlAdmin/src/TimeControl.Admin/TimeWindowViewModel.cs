@@ -1,19 +1,19 @@
 namespace TimeControl.Admin;
 
-/// <summary>An editable time-of-day window; the text boxes bind Start and End as typed times.</summary>
+/// <summary>An editable time-of-day window; the text boxes bind Start and End as typed, read as times on save.</summary>
 public sealed class TimeWindowViewModel : ViewModelBase
 {
     // Same default as the shared TimeWindow: 8:00 to 22:00.
-    private TimeOnly _start = new(8, 0);
-    private TimeOnly _end = new(22, 0);
+    private string _start = "08:00";
+    private string _end = "22:00";
 
-    public TimeOnly Start
+    public string Start
     {
         get => _start;
         set => Set(ref _start, value);
     }
 
-    public TimeOnly End
+    public string End
     {
         get => _end;
         set => Set(ref _end, value);

@@ -156,14 +156,15 @@ public sealed class UserCardViewModel : ViewModelBase
             var item = new AppRuleViewModel
             {
                 ExecutableName = rule.ExecutableName,
-                DisplayName = rule.DisplayName ?? string.Empty,
-                Mode = rule.Mode
+                DisplayName = rule.DisplayName ?? string.Empty
             };
 
             foreach (var window in rule.Windows)
             {
                 item.Windows.Add(ToViewModel(window));
             }
+
+            item.Mode = rule.Mode;
 
             AppRules.Add(item);
         }
@@ -240,15 +241,24 @@ public sealed class UserCardViewModel : ViewModelBase
 
     private static TimeWindowViewModel ToViewModel(TimeWindow window) => new()
     {
-        Start = TimeOnly.FromTimeSpan(window.StartTime),
-        End = TimeOnly.FromTimeSpan(window.EndTime)
+        Start = window.StartTime.ToString(@"hh\:mm"),
+        End = window.EndTime.ToString(@"hh\:mm")
     };
 
-    private static TimeWindow ToTimeWindow(TimeWindowViewModel window) => new()
+    private static TimeWindow ToTimeWindow(TimeWindowViewModel window)
     {
-        StartHour = window.Start.Hour,
-        StartMinute = window.Start.Minute,
-        EndHour = window.End.Hour,
-        EndMinute = window.End.Minute
-    };
+        var start = ParseTime(window.Start, new TimeOnly(8, 0));
+        var end = ParseTime(window.End, new TimeOnly(22, 0));
+        return new TimeWindow
+        {
+            StartHour = start.Hour,
+            StartMinute = start.Minute,
+            EndHour = end.Hour,
+            EndMinute = end.Minute
+        };
+    }
+
+    /// <summary>A typed time such as "17:30"; text that is not a time gives the fallback (the shared TimeWindow's default).</summary>
+    private static TimeOnly ParseTime(string? text, TimeOnly fallback) =>
+        TimeOnly.TryParse(text?.Trim(), out var parsed) ? parsed : fallback;
 }
