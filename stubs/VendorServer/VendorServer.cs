@@ -54,7 +54,7 @@ public static class VendorServer
             });
         });
 
-        // Licensing: this stand-in cannot sign licences, so it refuses every trial, activation and validation.
+        // Licensing: this stand-in cannot sign licenses, so it refuses every trial, activation and validation.
         foreach (var path in new[] { "/v1/trial/register", "/v1/activate", "/v1/validate" })
             app.MapPost(path, () => Results.Json(new { ok = false, code = "signing_unavailable" }, statusCode: 503));
 

@@ -139,7 +139,7 @@ public sealed class RemoteTests : TestData, IAsyncLifetime
     }
 
     [Fact]
-    public async Task Licence_server_refuses_trial_and_activation()
+    public async Task License_server_refuses_trial_and_activation()
     {
         var service = new LicenseService();
         Assert.Equal("Activation server cannot sign licenses.", await service.RefreshOnlineAsync());

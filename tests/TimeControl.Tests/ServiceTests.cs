@@ -12,7 +12,7 @@ public sealed class ServiceTests : TestData
     private readonly List<Process> _started = new();
 
     [Fact]
-    public async Task Enforcement_pauses_behind_the_licence_check_and_reports_sessions()
+    public async Task Enforcement_pauses_behind_the_license_check_and_reports_sessions()
     {
         WriteUsers("alice enabled", "bob enabled");
         Sessions("2 alice Active", "3 bob Disconnected");
@@ -35,7 +35,7 @@ public sealed class ServiceTests : TestData
     }
 
     [Fact]
-    public async Task Licence_is_refused_without_a_valid_record()
+    public async Task License_is_refused_without_a_valid_record()
     {
         var service = new LicenseService();
         Assert.Equal(LicenseKind.None, service.GetState().Kind);

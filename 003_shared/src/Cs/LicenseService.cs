@@ -6,7 +6,7 @@ using TimeControl.Shared.Remote;
 namespace TimeControl.Shared.Licensing;
 
 /// <summary>
-/// The licence check: a 3-day trial started online once per PC, or a paid licence (a signed blob bound to this
+/// The license check: a 3-day trial started online once per PC, or a paid license (a signed blob bound to this
 /// machine) that works offline for its grace days after the last online validation. The record lives in
 /// license.json, sealed by <see cref="LicenseCrypto"/>; a record that fails that check counts as none.
 /// </summary>
@@ -71,7 +71,7 @@ public sealed class LicenseService
         }
     }
 
-    /// <summary>Validates a paid licence online, else starts (or picks up) this PC's trial. Returns the server's answer.</summary>
+    /// <summary>Validates a paid license online, else starts (or picks up) this PC's trial. Returns the server's answer.</summary>
     public async Task<string> RefreshOnlineAsync(CancellationToken cancellationToken = default)
     {
         var baseUrl = await PrepareServerAsync(cancellationToken).ConfigureAwait(false);
@@ -100,7 +100,7 @@ public sealed class LicenseService
         return trial.Message;
     }
 
-    /// <summary>Activates this PC with an entitlement token bought on the website and stores the licence.</summary>
+    /// <summary>Activates this PC with an entitlement token bought on the website and stores the license.</summary>
     public async Task<ActivationOnlineResult> ActivateAsync(string entitlementToken, CancellationToken cancellationToken = default)
     {
         var baseUrl = await PrepareServerAsync(cancellationToken).ConfigureAwait(false);

@@ -7,7 +7,7 @@ using UiText = TimeControl.Shared.Localization.UiText;
 
 namespace TimeControl.Admin;
 
-/// <summary>Trial and activation: the licence state, machine id, activation server, entitlement token, trial and buy link.</summary>
+/// <summary>Trial and activation: the license state, machine id, activation server, entitlement token, trial and buy link.</summary>
 public partial class LicenseWindow : Window
 {
     private readonly LicenseService _licenseService = new();
@@ -55,7 +55,7 @@ public partial class LicenseWindow : Window
         await RunOnlineAsync(async () => (await _licenseService.ActivateAsync(token)).Message);
     }
 
-    /// <summary>Starts this PC's trial online the first time, then picks it up again (or validates a paid licence).</summary>
+    /// <summary>Starts this PC's trial online the first time, then picks it up again (or validates a paid license).</summary>
     private async void OnTrialClick(object sender, RoutedEventArgs e) =>
         await RunOnlineAsync(() => _licenseService.RefreshOnlineAsync());
 
