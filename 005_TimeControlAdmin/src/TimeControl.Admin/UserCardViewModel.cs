@@ -164,6 +164,7 @@ public sealed class UserCardViewModel : ViewModelBase
                 item.Windows.Add(ToViewModel(window));
             }
 
+            // After the windows: a mode that works by windows adds a default one only when the rule has none.
             item.Mode = rule.Mode;
 
             AppRules.Add(item);
