@@ -104,6 +104,15 @@ public sealed class RemoteTests : TestData, IAsyncLifetime
         await Tick();
         Assert.Empty(RemoteOverrideStore.Load().Users);
         Assert.Empty(device.Commands);
+
+        // The key pinned first stays: one the server offers later does not make its commands trusted.
+        var state = RemoteDeviceStateStore.Load();
+        state.CommandVerifyPublicKey = other.PublicKey;
+        RemoteDeviceStateStore.Save(state);
+        _server.Queue(device, "lock", Payload("{\"userName\":\"alice\"}"));
+        await Tick();
+        Assert.Empty(RemoteOverrideStore.Load().Users);
+        Assert.Equal(other.PublicKey, RemoteDeviceStateStore.Load().CommandVerifyPublicKey);
     }
 
     [Fact]

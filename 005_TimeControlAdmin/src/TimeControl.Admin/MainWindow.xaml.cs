@@ -178,6 +178,7 @@ public partial class MainWindow : Window
             state.Linked = false;
             state.DeviceToken = null;
             state.DevicePrivateKeyPkcs8 = devicePrivateKey;
+            state.CommandVerifyPublicKey = null; // the new link pins its server's key afresh
             state.LastCommandSeq = 0;
             state.LastSettingsVersion = 0;
             state.LastError = null;

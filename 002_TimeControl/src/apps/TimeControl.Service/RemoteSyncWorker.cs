@@ -93,15 +93,16 @@ internal sealed class RemoteSyncWorker : BackgroundService
         var verifyPublicKey = await _client
             .TryGetCommandVerifyPublicKeyAsync(baseUrl, cancellationToken)
             .ConfigureAwait(false);
+        // Pinned on first use: a key the server offers later never replaces the one already trusted.
         if (!string.IsNullOrWhiteSpace(verifyPublicKey) &&
-            !string.Equals(state.CommandVerifyPublicKey, verifyPublicKey, StringComparison.Ordinal))
+            string.IsNullOrWhiteSpace(state.CommandVerifyPublicKey))
         {
             state.CommandVerifyPublicKey = verifyPublicKey;
             RemoteDeviceStateStore.Save(state);
         }
 
-        var commandVerifyKey = !string.IsNullOrWhiteSpace(state.CommandVerifyPublicKey)
-            ? state.CommandVerifyPublicKey!
+        var commandVerifyKey = string.IsNullOrWhiteSpace(RemoteCommandVerifier.ProductionCommandPublicKey)
+            ? state.CommandVerifyPublicKey
             : RemoteCommandVerifier.ProductionCommandPublicKey;
 
         var localUsers = LocalUserDirectory.ListInteractiveUsers(includeDisabled: true);
