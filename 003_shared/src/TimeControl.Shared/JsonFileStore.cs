@@ -45,8 +45,7 @@ public static class JsonFileStore
         {
             try
             {
-                File.Copy(temp, path, overwrite: true);
-                File.Delete(temp);
+                File.Move(temp, path, overwrite: true);
                 break;
             }
             catch (IOException) when (attempt < 9)
