@@ -102,7 +102,18 @@ public sealed class PrincipalSearcher : IDisposable
         _queryFilter = queryFilter;
     }
 
-    public IEnumerable<Principal> FindAll() => _queryFilter.Context.ReadAll();
+    public PrincipalSearchResult<Principal> FindAll() => new(_queryFilter.Context.ReadAll());
+
+    public void Dispose()
+    {
+    }
+}
+
+public sealed class PrincipalSearchResult<T> : List<T>, IDisposable
+{
+    public PrincipalSearchResult(IEnumerable<T> items) : base(items)
+    {
+    }
 
     public void Dispose()
     {

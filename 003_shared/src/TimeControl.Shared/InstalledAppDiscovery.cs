@@ -80,7 +80,8 @@ public static class InstalledAppCatalog
             IEnumerable<string> lnkFiles;
             try
             {
-                lnkFiles = Directory.EnumerateFiles(root, "*.lnk", SearchOption.AllDirectories);
+                lnkFiles = Directory.EnumerateFiles(root, "*.lnk",
+                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
             }
             catch
             {

@@ -28,8 +28,10 @@ public static class LocalUserDirectory
         using var context = new PrincipalContext(ContextType.Machine);
         using var searcher = new PrincipalSearcher(new UserPrincipal(context));
 
-        foreach (var principal in searcher.FindAll())
+        using var results = searcher.FindAll();
+        foreach (var principal in results)
         {
+            using var owned = principal;
             if (principal is not UserPrincipal user)
                 continue;
 

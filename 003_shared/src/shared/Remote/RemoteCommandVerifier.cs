@@ -96,7 +96,8 @@ public static class RemoteCommandVerifier
                 KeyBlobFormat.RawPublicKey);
             var msg = B64Url(parts[0]);
             if (!SignatureAlgorithm.Ed25519.Verify(key, msg, B64Url(parts[1]))) return false;
-            payload = JsonDocument.Parse(msg).RootElement.Clone();
+            using var doc = JsonDocument.Parse(msg);
+            payload = doc.RootElement.Clone();
             return true;
         }
         catch { return false; }
