@@ -61,6 +61,8 @@ namespace TimeControl.Notify
             var minutes = _remainingSeconds / 60;
             var seconds = _remainingSeconds % 60;
             CountdownText.Text = $"{minutes:00}:{seconds:00}";
+            if (WindowState == WindowState.Minimized)
+                Title = UiText.Get("NotifyTitle") + ": " + CountdownText.Text;
         }
 
         private void OnDismissClick(object sender, RoutedEventArgs e)
