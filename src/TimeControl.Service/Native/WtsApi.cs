@@ -75,16 +75,16 @@ internal static class WtsApi
 
     public static string StateName(int state) => state switch
     {
-        0 => "Active",
-        1 => "Connected",
-        2 => "ConnectQuery",
-        3 => "Shadow",
-        4 => "Disconnected",
-        5 => "Idle",
-        6 => "Listen",
-        7 => "Reset",
-        8 => "Down",
-        9 => "Init",
+        WTSActive => "Active",
+        WTSConnected => "Connected",
+        WTSConnectQuery => "ConnectQuery",
+        WTSShadow => "Shadow",
+        WTSDisconnected => "Disconnected",
+        WTSIdle => "Idle",
+        WTSListen => "Listen",
+        WTSReset => "Reset",
+        WTSDown => "Down",
+        WTSInit => "Init",
         _ => $"Unknown({state})"
     };
 
