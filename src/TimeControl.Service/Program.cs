@@ -15,7 +15,7 @@ internal class Program
 
         builder.Services.AddWindowsService(options =>
         {
-            options.ServiceName = "PCTimeGatekeeperService";
+            options.ServiceName = ServiceControl.ServiceName;
         });
 
         static void StoragePathsBootstrap()
