@@ -151,14 +151,14 @@ public sealed class UserUsageEntry
 
 public sealed class UsageState
 {
-    /// <summary>Kalendarzowy dzien licznika (bez offsetu D3).</summary>
+    /// <summary>Kalendarzowy dzien licznika.</summary>
     public string Date { get; set; } = CalendarDates.TodayKey();
     public List<UserUsageEntry> Users { get; set; } = new();
 }
 
 public sealed class UsageHistoryDay
 {
-    /// <summary>Kalendarzowy dzien (bez offsetu D3).</summary>
+    /// <summary>Kalendarzowy dzien.</summary>
     public string Date { get; set; } = string.Empty;
     public List<UserUsageEntry> Users { get; set; } = new();
 }

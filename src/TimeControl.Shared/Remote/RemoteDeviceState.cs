@@ -17,11 +17,11 @@ public sealed class RemoteDeviceState
     public string? LastError { get; set; }
     /// <summary>PKCS#8 ключ устройства (P-256) — подпись каждого запроса к серверу.</summary>
     public string? DevicePrivateKeyPkcs8 { get; set; }
-    /// <summary>Stage 4: последний применённый command.seq.</summary>
+    /// <summary>Последний применённый command.seq.</summary>
     public long LastCommandSeq { get; set; }
-    /// <summary>Stage 4: последняя применённая редакция настроек.</summary>
+    /// <summary>Последняя применённая редакция настроек.</summary>
     public long LastSettingsVersion { get; set; }
-    /// <summary>Stage 4: ключ парной проверки подписей команд, pinning при первом sync.</summary>
+    /// <summary>Ключ парной проверки подписей команд, pinning при первом sync.</summary>
     public string? CommandVerifyPublicKey { get; set; }
 }
 
