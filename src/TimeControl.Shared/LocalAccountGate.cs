@@ -38,15 +38,14 @@ public static class LocalAccountGate
                 return false;
             }
 
-            var wantEnabled = allowed;
-            if (user.Enabled == wantEnabled)
+            if (user.Enabled == allowed)
             {
                 if (allowed) DisabledAccountStore.MarkEnabled(userName);
                 else DisabledAccountStore.MarkDisabled(userName);
                 return true;
             }
 
-            user.Enabled = wantEnabled;
+            user.Enabled = allowed;
             user.Save();
 
             if (allowed) DisabledAccountStore.MarkEnabled(userName);
