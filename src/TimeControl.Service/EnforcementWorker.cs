@@ -267,12 +267,12 @@ internal sealed class EnforcementWorker : BackgroundService
             return;
         }
 
-        var anyRemaining = false;
+        var anyLocked = false;
         foreach (var session in sessions.Where(s => string.Equals(s.UserName, userName, StringComparison.OrdinalIgnoreCase)))
         {
             if (SessionControl.LockSession(session.SessionId))
             {
-                anyRemaining = true;
+                anyLocked = true;
                 _logger.LogInformation(
                     "Locked session {Session} for {User} ({Reason}). Account disabled; apps kept running.",
                     session.SessionId,
@@ -281,7 +281,7 @@ internal sealed class EnforcementWorker : BackgroundService
             }
         }
 
-        if (anyRemaining || sessions.Any(s => string.Equals(s.UserName, userName, StringComparison.OrdinalIgnoreCase)))
+        if (anyLocked || sessions.Any(s => string.Equals(s.UserName, userName, StringComparison.OrdinalIgnoreCase)))
         {
             _lastLogoffUtc[userName] = DateTimeOffset.UtcNow;
         }
